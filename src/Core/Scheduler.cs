@@ -2,6 +2,14 @@ using System.Text.Json;
 
 namespace VelmeTix.Core;
 
+public class PlannedScan
+{
+    public string Path;
+    public string Name;
+    public string Description;
+    public DateTime? Next;
+}
+
 /// <summary>Scheduled Defender scans as Task Scheduler jobs in \VelmeTix\ (older ones live in \ZAFEM Shield\): listing them,
 /// adding one with a once, daily or weekly trigger (signature update first, optional threat removal, wakes the PC to run) and removing them.</summary>
 public static class Scheduler
