@@ -82,5 +82,15 @@ namespace VelmeTix
         /// This flag records a separate fact: whether the disk walk itself has finished.
         /// </summary>
         private bool _walkDone;                       // انتهى المشي على القرص؟
+
+        // ===== اللوحة والصفحات =====
+        private Snapshot _data;                       // آخر قراءة لحالة Defender والسجل
+        private Dictionary<TextBlock, int> _targets;  // العدّادات وقيمها النهائية
+        private readonly System.Windows.Threading.DispatcherTimer _anim = new() { Interval = TimeSpan.FromMilliseconds(20) };
+        private readonly System.Windows.Threading.DispatcherTimer _stagesHide = new() { Interval = TimeSpan.FromSeconds(12) };
+        private string _lastNumber = "";              // آخر رقم فُحص
+        private string _reportPrefill = "";           // رقم يُملأ في صفحة البلاغ
+        private string _vpnPick = "", _vpnPickName = "";
+        private string _idEmail = "";
     }
 }
