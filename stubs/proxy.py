@@ -1,9 +1,10 @@
 #!/usr/bin/env python3
-"""Stands in for the servers VelmeTix calls: vendor.example (licence and VPN APIs), downloads.example (the update
-feed and installer) and the threat-list feeds. An HTTPS proxy on 127.0.0.1: CONNECT to one of HOSTS is answered with
-a certificate from a CA made at start, anything else is refused. Answers are computed from the files in data/.
+"""Stands in for the servers VelmeTix calls: vendor.example (licence, VPN, identity and scam-number APIs), downloads.example
+(the update feed and installer), the threat-list feeds and api.pwnedpasswords.com (leaked passwords). An HTTPS proxy on
+127.0.0.1: CONNECT to one of HOSTS is answered with a certificate from a CA made at start, anything else is refused. Answers are computed from the files in data/.
 Usage: proxy.py <dir>; writes ca.pem and, once listening, port into <dir>. Logs each request to $VELMETIX_STUB_STATE/requests.log."""
-import hashlib, json, os, ssl, subprocess, sys, threading
+import hashlib, json, os, re, secrets, ssl, subprocess, sys, threading
+from collections import Counter
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
@@ -71,6 +72,82 @@ def feed(name):
     return lambda req: (200, "text/plain", data(name, "rb"))
 
 
+STATE = os.environ["VELMETIX_STUB_STATE"]
+IDENTITY = json.loads(data("identity.json"))  # breaches, who was in them, advice per leaked item
+CODES, TOKENS = {}, {}  # email -> emailed code; token -> the email it was issued for
+
+
+def breach_report(email):
+    found = sorted((dict(name=n, **IDENTITY["breaches"][n]) for n in IDENTITY["emails"].get(email, [])),
+                   key=lambda b: b["date"], reverse=True)
+    for b in found:
+        b["advice"] = [IDENTITY["advice"][x] for x in b["leaked"] if x in IDENTITY["advice"]]
+    leaked = {x for b in found for x in b["leaked"]}
+    risk = ("high" if leaked & {"Passwords", "Credit cards", "Bank accounts", "Social security numbers"}
+            else "medium" if len(found) > 1 else "low" if found else "none")
+    return {"ok": True, "risk": risk, "count": len(found), "passwords": sum("Passwords" in b["leaked"] for b in found),
+            "breaches": found}
+
+
+def identity_api(req):
+    if req.method == "GET":
+        return answer({"ok": True}) if req.query.get("action") == "status" else answer({"ok": False, "error": "Unknown action."}, 400)
+    o = req.json()
+    email, action = str(o.get("email", "")).strip().lower(), o.get("action")
+    if not re.fullmatch(r"[^@\s]+@[^@\s]+\.[^@\s]+", email):
+        return answer({"ok": False, "error": "Type a full email address, like you@gmail.com."})
+    if action == "send":  # the "email" is a file in the state folder
+        CODES[email] = f"{secrets.randbelow(10 ** 6):06d}"
+        os.makedirs(os.path.join(STATE, "mail"), exist_ok=True)
+        with open(os.path.join(STATE, "mail", email + ".txt"), "w") as f:
+            f.write(f"Your VelmeTix code is {CODES[email]}. It works once.\n")
+        return answer({"ok": True, "message": f"We emailed a 6-digit code to {email}."})
+    if action == "verify":
+        if not CODES.get(email) or str(o.get("code", "")) != CODES[email]:
+            return answer({"ok": False, "error": "That code isn't right. Check the email and try again."})
+        del CODES[email]
+        token = secrets.token_hex(16)
+        TOKENS[token] = email
+        return answer(dict(breach_report(email), token=token))
+    if action == "check":
+        if TOKENS.get(str(o.get("token", ""))) != email:
+            return answer({"ok": False, "error": "Confirm your email again to see your results."})
+        return answer(breach_report(email))
+    return answer({"ok": False, "error": "Unknown action."}, 400)
+
+
+LEAKED = {}  # SHA-1 (upper hex) -> times seen, from data/leaked-passwords.txt lines "count password"
+for line in data("leaked-passwords.txt").splitlines():
+    n, pw = line.split(" ", 1)
+    LEAKED[hashlib.sha1(pw.encode()).hexdigest().upper()] = int(n)
+
+
+def password_range(req):
+    prefix = req.path.rsplit("/", 1)[1].upper()
+    if not re.fullmatch(r"[0-9A-F]{5}", prefix):
+        return 400, "text/plain", b"The hash prefix must be 5 hexadecimal characters.\n"
+    lines = [f"{h[5:]}:{n}" for h, n in sorted(LEAKED.items()) if h.startswith(prefix)]
+    return 200, "text/plain", "\r\n".join(lines).encode()
+
+
+def scam_api(req):
+    o = req.json()
+    number, reports = str(o.get("number", "")), os.path.join(STATE, "scam-reports.jsonl")
+    if not re.fullmatch(r"\+?\d{7,15}", number):
+        return answer({"ok": False, "error": "That isn't a full phone number."})
+    if o.get("action") == "report":
+        report = {"number": number, "kind": str(o.get("kind") or "Other")[:40], "note": str(o.get("note") or "")[:500]}
+        with LOCK, open(reports, "a") as f:
+            f.write(json.dumps(report) + "\n")
+        return answer({"ok": True})
+    if o.get("action") == "lookup":
+        with LOCK:
+            lines = open(reports).read().splitlines() if os.path.exists(reports) else []
+        kinds = Counter(r["kind"] for r in map(json.loads, lines) if r["number"] == number)
+        return answer({"ok": True, "number": number, "reports": sum(kinds.values()), "kinds": dict(kinds)})
+    return answer({"ok": False, "error": "Unknown action."}, 400)
+
+
 PHISHING, MALWARE = feed("phishing-hosts.txt"), feed("malware-hosts.txt")
 ROUTES = {
     ("vendor.example", "/api/license.php"): license_api,
@@ -83,6 +160,9 @@ ROUTES = {
     ("malware-filter.gitlab.io", "/malware-filter/urlhaus-filter-hosts.txt"): MALWARE,
     ("curbengh.github.io", "/malware-filter/urlhaus-filter-hosts.txt"): MALWARE,
     ("urlhaus-filter.pages.dev", "/urlhaus-filter-hosts.txt"): MALWARE,
+    ("vendor.example", "/api/identity.php"): identity_api,
+    ("api.pwnedpasswords.com", "/range/"): password_range,  # /range/<5 hex>: looked up by its folder
+    ("vendor.example", "/api/scam.php"): scam_api,
 }
 HOSTS = {h for h, _ in ROUTES} | {"api.pwnedpasswords.com"}
 
@@ -125,10 +205,12 @@ class Proxy(BaseHTTPRequestHandler):
         log(f"{self.command} {self.host or url.hostname} {url.path}{'?' + url.query if url.query else ''}")
         if not self.host:
             return self.reply(403, "text/plain", b"Only HTTPS through CONNECT is served.\n", close=True)
-        route = ROUTES.get((self.host, url.path))
+        route = ROUTES.get((self.host, url.path)) or ROUTES.get((self.host, url.path.rsplit("/", 1)[0] + "/"))
         if not route:
             return self.reply(404, "text/plain", b"Not found.\n")
-        self.reply(*route(Request(self.command, url.query, body)))
+        req = Request(self.command, url.query, body)
+        req.path = url.path
+        self.reply(*route(req))
 
     do_GET = do_POST = do_PUT = do_DELETE = serve
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -78,6 +79,105 @@ public static class ScamText
         r.Reasons = r.Reasons.Distinct().ToList();
         r.Host = "";
         return r;
+    }
+}
+
+public class ScamVerdict
+{
+    /// <summary>"number", "link" or "message".</summary>
+    public string Kind = "";
+    public string Title = "";
+    /// <summary>0 safe, 1 careful, 2 scam.</summary>
+    public int Level;
+    public string Number = "";
+    public List<string> Reasons = new();
+}
+
+/// <summary>The Scam page's checker and the Report page's form: a phone number is looked up in the AldeRen.us scam-number
+/// database (where reports go too), a message goes to ScamText and a link to LinkChecker.</summary>
+public static class ScamDesk
+{
+    private const string Api = "https://vendor.example/api/scam.php";
+    private static readonly Regex NumberRx = new(@"^(?!\d{1,3}(\.\d{1,3}){3}$)\+?[\d\s().-]*\d[\d\s().-]*$"); // not a bare IP
+
+    /// <summary>Digits only, with a leading + for an international number (+ or 00); null when it isn't a full phone number.</summary>
+    private static string? Normalise(string s)
+    {
+        s = (s ?? "").Trim();
+        if (!NumberRx.IsMatch(s)) return null;
+        string digits = new(s.Where(char.IsDigit).ToArray());
+        bool intl = s.StartsWith('+') || digits.StartsWith("00");
+        if (digits.StartsWith("00")) digits = digits[2..];
+        return digits.Length is >= 7 and <= 15 ? (intl ? "+" : "") + digits : null;
+    }
+
+    public static async Task<ScamVerdict> Check(string text)
+    {
+        text = (text ?? "").Trim();
+        if (NumberRx.IsMatch(text))
+        {
+            string? n = Normalise(text);
+            var v = new ScamVerdict { Kind = "number", Number = n ?? new string(text.Where(char.IsDigit).ToArray()) };
+            if (n == null)
+            {
+                v.Level = 1; v.Title = "Not a full phone number";
+                v.Reasons.Add("Type the whole number, with its area code, to look it up.");
+                return v;
+            }
+            var o = await Post(new { action = "lookup", number = v.Number });
+            if (o is not { } r || !r.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True)
+            {
+                v.Level = 1; v.Title = "Couldn't check this number";
+                v.Reasons.Add("The scam-number database couldn't be reached, so this number wasn't checked.");
+                v.Reasons.Add("Until then, don't give codes, passwords or payment to a caller you don't know.");
+                return v;
+            }
+            int count = r.TryGetProperty("reports", out var c) && c.ValueKind == JsonValueKind.Number ? c.GetInt32() : 0;
+            var kinds = r.TryGetProperty("kinds", out var k) && k.ValueKind == JsonValueKind.Object
+                ? k.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.Number)
+                    .Select(p => (Kind: p.Name, N: p.Value.GetInt32())).OrderByDescending(p => p.N).ToList()
+                : new();
+            v.Level = count >= 3 ? 2 : count > 0 ? 1 : 0;
+            v.Title = v.Level == 2 ? "Reported scam number" : v.Level == 1 ? "Reported before" : "No reports for this number";
+            if (count == 0) v.Reasons.Add("Nobody has reported this number. Still, never share codes or pay a caller you don't know.");
+            else
+            {
+                v.Reasons.Add($"People reported it {count} time{(count == 1 ? "" : "s")}.");
+                if (kinds.Count > 0) v.Reasons.Add("Reported as: " + string.Join(", ", kinds.Select(p => $"{p.Kind} ({p.N})")) + ".");
+                v.Reasons.Add("Don't call back, and never give codes, passwords or payment to this caller.");
+            }
+            return v;
+        }
+        bool message = ScamText.LooksLikeMessage(text);
+        var lr = message ? ScamText.Check(text) : LinkChecker.Check(text);
+        return new ScamVerdict
+        {
+            Kind = message ? "message" : "link", Title = lr.Verdict,
+            Level = lr.Level == "off" ? 2 : lr.Level == "mid" ? 1 : 0, Reasons = lr.Reasons,
+        };
+    }
+
+    /// <summary>Adds a number to the scam-number database: null when the report was taken, else the reason.</summary>
+    public static async Task<string?> Report(string number, string kind, string note)
+    {
+        string? n = Normalise(number);
+        if (n == null) return "That doesn't look like a full phone number. Type it with its area code.";
+        var o = await Post(new { action = "report", number = n, kind = kind ?? "Other", note = (note ?? "").Trim() });
+        if (o is not { } r) return "Couldn't reach the scam database. Check your internet.";
+        if (r.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True) return null;
+        return r.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : "The report wasn't accepted.";
+    }
+
+    private static async Task<JsonElement?> Post(object request)
+    {
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("VelmeTix-Windows");
+            var resp = await http.PostAsJsonAsync(Api, request);
+            return JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement.Clone();
+        }
+        catch { return null; }
     }
 }
 
