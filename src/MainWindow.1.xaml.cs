@@ -252,6 +252,8 @@ public partial class MainWindow : Window
         BtnStop.Visibility = Visibility.Visible;
         ScanArc.Visibility = Visibility.Visible;
         ScanRotate.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0, 360, TimeSpan.FromSeconds(1.4)) { RepeatBehavior = RepeatBehavior.Forever });
+        _stagesHide.Stop();
+        BtnStagesBack.Visibility = Visibility.Collapsed;
         ShowStages(true);
         Banner.Visibility = Visibility.Collapsed;
 
