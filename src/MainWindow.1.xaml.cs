@@ -29,7 +29,7 @@ public partial class MainWindow : Window
     {
         var view = (FrameworkElement)Application.LoadComponent(new Uri("/VelmeTix;component/MainWindow.xaml", UriKind.Relative));
         // Every internal field is a control of the view with the same name and type.
-        foreach (var f in typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.IsAssembly))
+        foreach (var f in typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => f.IsAssembly))
         {
             var el = view.FindName(f.Name);
             if (el?.GetType() != f.FieldType)
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         }
         Content = view;
         Title = "VelmeTix";
-        Width = 1240; Height = 800; MinWidth = 1100; MinHeight = 700;
+        Width = 1240; Height = Math.Min(800, SystemParameters.WorkArea.Height); MinWidth = 1100; MinHeight = 600;
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.CanMinimize;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -82,7 +82,12 @@ public partial class MainWindow : Window
         BtnUpdate.Click += (_, _) => UpdateDefs();
         BtnRemove.Click += (_, _) => RemoveThreats();
         BtnTest.Click += async (_, _) => await TestRealTime();
-        BtnBgStop.Click += async (_, _) => { await Premium.StopUsbScan(); ShowUsbScan(); };
+        BtnBgStop.Click += async (_, _) =>
+        {
+            try { await Premium.StopUsbScan(); }
+            catch (Exception ex) { ShowBanner("Couldn't stop the USB scan: " + ex.Message, "bad"); }
+            ShowUsbScan();
+        };
         BtnStagesBack.Click += (_, _) => ShowStages(false);
         Chart.SizeChanged += (_, _) => { if (_data is not null) DrawChart(); };
         BtnInstallUpdate.Click += async (_, _) => await InstallUpdate();
@@ -109,7 +114,7 @@ public partial class MainWindow : Window
         BtnEvCheck.Click += async (_, _) => await ScamCheck();
         EvInput.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; await ScamCheck(); } };
         BtnEvReport.Click += (_, _) => { _reportPrefill = _lastNumber; NavReport.IsChecked = true; };
-        BtnGoReport.Click += (_, _) => NavReport.IsChecked = true;
+        BtnGoReport.Click += (_, _) => { RepNumber.Text = ""; NavReport.IsChecked = true; };
         BtnRepSend.Click += async (_, _) => await ReportSend();
         VpnButton.MouseLeftButtonUp += async (_, _) => await VpnToggle();
         BtnVpnPlans.Click += (_, _) => NavPremium.IsChecked = true;
@@ -285,38 +290,41 @@ public partial class MainWindow : Window
         ticker.Start();
 
         string outcome, tone;
+        HistoryEntry entry = null;
         try
         {
             await Defender.Scan(type, path, token);
             stage = 5;
             DrawStages(label, stage);
             int threats = await Task.Run(() => Defender.CountDetectionsSince(_jobStart));
-            HistoryStore.Add(new HistoryEntry { Start = _jobStart, End = DateTime.Now, Type = label, Threats = threats });
+            DrawStages(label, stage = StageNames.Length);
+            entry = new HistoryEntry { Start = _jobStart, End = DateTime.Now, Type = label, Threats = threats };
             outcome = threats == 0
                 ? $"{label} finished in {Ui.Dur(DateTime.Now - _jobStart)}: no threats found."
                 : $"{label} found {threats} threat{(threats > 1 ? "s" : "")}. Hit Remove threats, or see History.";
             tone = threats == 0 ? "ok" : "bad";
         }
-        catch (Exception ex)
+        catch (Exception) when (_stopping)
         {
-            if (_stopping)
-            {
-                // A stopped scan stays in the log without an end.
-                HistoryStore.Add(new HistoryEntry { Start = _jobStart, Type = label });
-                (outcome, tone) = ($"{label} stopped.", "warn");
-            }
-            else (outcome, tone) = ($"The {label.ToLowerInvariant()} couldn't run: {ex.Message}", "bad");
+            // A stopped scan stays in the log without an end.
+            entry = new HistoryEntry { Start = _jobStart, Type = label };
+            (outcome, tone) = ($"{label} stopped.", "warn");
         }
-        ticker.Stop();
-        _scanCts.Cancel();
+        catch (Exception ex) { (outcome, tone) = ($"The {label.ToLowerInvariant()} couldn't run: {ex.Message}", "bad"); }
+        finally
+        {
+            ticker.Stop();
+            _scanCts.Cancel();
+            ScanRotate.BeginAnimation(RotateTransform.AngleProperty, null);
+            ScanArc.Visibility = Visibility.Collapsed;
+            BtnStop.Visibility = Visibility.Collapsed;
+            _stopping = false;
+            SetBusy(false);
+        }
         StagesTitle.Text = outcome;
         BtnStagesBack.Visibility = Visibility.Visible;
         _stagesHide.Start();
-        ScanRotate.BeginAnimation(RotateTransform.AngleProperty, null);
-        ScanArc.Visibility = Visibility.Collapsed;
-        BtnStop.Visibility = Visibility.Collapsed;
-        _stopping = false;
-        SetBusy(false);
+        if (entry is not null) HistoryStore.Add(entry);
         ShowBanner(outcome, tone);
         await RefreshAll();
     }
@@ -360,8 +368,8 @@ public partial class MainWindow : Window
         try
         {
             Directory.CreateDirectory(AppPaths.TempDir);
-            // Kept in two halves so this program's own file doesn't look like the test file.
-            await File.WriteAllTextAsync(_testFile, @"X5O!P%@AP[4\PZX54(P^)7CC)7}$" + "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            // Joined at run time, so this program's own file doesn't hold the test file.
+            await File.WriteAllTextAsync(_testFile, string.Concat(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$", "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*"));
             for (int i = 0; i < 20 && !_testCaught; i++)
             {
                 await Task.Delay(500);
@@ -599,9 +607,12 @@ public partial class MainWindow : Window
         _protLoading = true;
         BtnScanBrowsers.IsEnabled = false;
         BrowserRisk.Text = "Checking your browsers...";
-        _exts = await Task.Run(ExtensionScanner.Scan);
-        _protLoading = false;
-        BtnScanBrowsers.IsEnabled = true;
+        try { _exts = await Task.Run(ExtensionScanner.Scan); }
+        finally
+        {
+            _protLoading = false;
+            BtnScanBrowsers.IsEnabled = true;
+        }
 
         int risky = _exts.Count(e => e.Level == "bad");
         BrowserRisk.Text = _exts.Count == 0 ? "No browser extensions found."

@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         // versions. It shows "unknown" when RefreshAll found no status.
         var meta = $"\n---\nELLENIA Shield {ver?.Major}.{ver?.Minor}.{ver?.Build}" +
                    $"\nWindows {Environment.OSVersion.Version}" +
-                   $"\nDefender definitions {_data!.Status?.SigVersion ?? "unknown"}\n";
+                   $"\nDefender definitions {_data?.Status?.SigVersion ?? "unknown"}\n";
         // EscapeDataString keeps spaces, newlines, & and ? from breaking the query; for example, a
         // space becomes %20 and a newline becomes %0A.
         var url = $"mailto:{SupportEmail}?subject={Uri.EscapeDataString(subject)}" +
