@@ -19,7 +19,7 @@ public static class Scheduler
         string psJson = await Ps.Run(
             /* jobs can live in either task folder; each one comes back with its folder so it can be deleted from the right one */
             "$t = @(Get-ScheduledTask -TaskPath " + Ps.Q("\\VelmeTix\\") + " -ErrorAction SilentlyContinue) + " +
-            "@(Get-ScheduledTask -TaskPath " + Ps.Q("\\DALVOVIK Shield\\") + " -ErrorAction SilentlyContinue)\r\n" +
+            "@(Get-ScheduledTask -TaskPath " + Ps.Q(AppPaths.OldTaskPath) + " -ErrorAction SilentlyContinue)\r\n" +
             "$out = @(foreach ($x in $t) { $n = (Get-ScheduledTaskInfo -InputObject $x).NextRunTime; " +
             "[pscustomobject]@{ Path = $x.TaskPath; Name = $x.TaskName; Description = $x.Description; " +
             "Next = $(if ($n) { $n.ToString('o') } else { $null }) } })\r\n" +
@@ -79,7 +79,7 @@ public static class Scheduler
 
     /// <summary>Removes every ELLENIA job: both task folders.</summary>
     public static Task DeleteAll() => Ps.Run(
-        "foreach ($p in @(" + Ps.Q("\\VelmeTix\\") + ", " + Ps.Q("\\DALVOVIK Shield\\") + ")) { " +
+        "foreach ($p in @(" + Ps.Q("\\VelmeTix\\") + ", " + Ps.Q(AppPaths.OldTaskPath) + ")) { " +
         "Get-ScheduledTask -TaskPath $p -ErrorAction SilentlyContinue | Unregister-ScheduledTask -Confirm:$false }");
 
     private static string? S(JsonElement e, string name) =>

@@ -135,6 +135,10 @@ public class StandInTests
         File.WriteAllText(AppPaths.Hosts, "127.0.0.1 localhost\n");
         HostsBlock.Set(true);
         await Scheduler.Add(DateTime.Now.AddDays(1), false, "once", false, "Cleanup test");
+        // A scan from before the rename, in the old task folder.
+        await Ps.Run("Register-ScheduledTask -TaskName 'Old scan' -TaskPath " + Ps.Q(AppPaths.OldTaskPath) +
+            " -Action (New-ScheduledTaskAction -Execute 'powershell.exe') -Trigger (New-ScheduledTaskTrigger -Daily -At (Get-Date)) | Out-Null");
+        Assert.Contains(await Scheduler.List(), p => p.Path == AppPaths.OldTaskPath && p.Name == "Old scan");
         await Premium.Set(Premium.FeedTask, true);
 
         Cleanup.Run();
