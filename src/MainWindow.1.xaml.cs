@@ -201,32 +201,23 @@ public partial class MainWindow : Window
         ShowBanner("Turn off or uninstall the other antivirus listed there, and Defender takes over again.", "warn");
     }
 
-    private async void UpdateDefs()
-    {
-        if (_busy) return;
-        SetBusy(true);
-        ShowBanner("Updating virus definitions...", "mid");
-        try
-        {
-            await Defender.UpdateSignatures();
-            ShowBanner("Virus definitions are up to date.", "ok");
-        }
-        catch (Exception ex) { ShowBanner("Couldn't update definitions: " + ex.Message, "bad"); }
-        finally { SetBusy(false); }
-        await RefreshAll();
-    }
+    private async void UpdateDefs() =>
+        await DefenderJob(Defender.UpdateSignatures, "Updating virus definitions...", "Virus definitions are up to date.", "Couldn't update definitions: ");
 
-    private async void RemoveThreats()
+    private async void RemoveThreats() =>
+        await DefenderJob(Defender.RemoveThreats, "Removing threats...", "Threats removed.", "Couldn't remove the threats: ");
+
+    private async Task DefenderJob(Func<Task> job, string doing, string done, string failed)
     {
         if (_busy) return;
         SetBusy(true);
-        ShowBanner("Removing threats...", "mid");
+        ShowBanner(doing, "mid");
         try
         {
-            await Defender.RemoveThreats();
-            ShowBanner("Threats removed.", "ok");
+            await job();
+            ShowBanner(done, "ok");
         }
-        catch (Exception ex) { ShowBanner("Couldn't remove the threats: " + ex.Message, "bad"); }
+        catch (Exception ex) { ShowBanner(failed + ex.Message, "bad"); }
         finally { SetBusy(false); }
         await RefreshAll();
     }
