@@ -107,6 +107,17 @@ public class StandInTests
     }
 
     [Fact]
+    public async Task AllowedAppAndProtectedFolderAreAdded()
+    {
+        // Quotes in a name must reach PowerShell whole.
+        await Defender.AllowApp(@"C:\Tools\Sam's Editor.exe");
+        await Defender.ProtectFolder(@"D:\Sam's Photos");
+        var pref = Recorded("preferences");
+        Assert.Contains(@"C:\Tools\Sam's Editor.exe", pref.GetProperty("ControlledFolderAccessAllowedApplications").EnumerateArray().Select(e => e.GetString()));
+        Assert.Contains(@"D:\Sam's Photos", pref.GetProperty("ControlledFolderAccessProtectedFolders").EnumerateArray().Select(e => e.GetString()));
+    }
+
+    [Fact]
     public async Task MitigationsAreHardened()
     {
         await Defender.HardenMitigations();
@@ -170,6 +181,16 @@ public class StandInTests
         Assert.False(invite.Ok);
         Assert.DoesNotContain("Couldn't reach", key.Message + invite.Message);
         Assert.False(License.IsPremium());
+
+        // The quiet re-check asks about a stored key that was confirmed long ago: refused, it stays stored but Free.
+        File.WriteAllText(Path.Combine(AppPaths.DataDir, "license.json"), JsonSerializer.Serialize(
+            new { Key = "ELLENIA-7Q2M-K8DX-31PV", Status = "active", Confirmed = DateTime.Now.AddDays(-20) }));
+        int before = Requests().Length;
+        var lic = await License.Refresh();
+        Assert.Equal("ELLENIA-7Q2M-K8DX-31PV", lic.Key);
+        Assert.False(License.IsPremium(lic));
+        Assert.Equal("POST vendor.example /api/license.php", Assert.Single(Requests().Skip(before)));
+        License.Remove();
     }
 
     [Fact]
