@@ -303,10 +303,7 @@ namespace VelmeTix
         {
             // The tone key selects a colour pair; the keys used in this window are "ok", "bad" and
             // "mid".
-            IdBanner.Background = Ui.B(Ui.Tone[tone].Item1);
-            IdBannerText.Foreground = Ui.B(Ui.Tone[tone].Item2);
-            IdBannerText.Text = text;
-            IdBanner.Visibility = Visibility.Visible;
+            Note(IdBanner, IdBannerText, text, tone);
         }
 
         private async Task IdentityOpen()
