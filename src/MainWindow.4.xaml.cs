@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         }
         // Only a 1 to 12 clock is accepted. For example "0:30" or "13" is rejected, and "12:15"
         // with AM gives hour 12 % 12 = 0, which is 00:15.
-        if (!DateTime.TryParseExact(TimeBox.Text.Trim(), ["h:mm", "hh:mm", "h", "hh"],
+        if (!DateTime.TryParseExact(TimeBox.Text.Trim(), ["H:mm", "HH:mm", "%H", "HH"],
                 Ui.Inv, System.Globalization.DateTimeStyles.None, out var clock) || clock.Hour == 0 || clock.Hour > 12)
         {
             ScheduleMsg.Text = "Type the time like 2:00 or 11:30, then pick AM or PM.";
