@@ -45,6 +45,8 @@ public partial class App : Application
         JustUpdated = e.Args.Any(a => a.Equals("--updated", System.StringComparison.OrdinalIgnoreCase));
         OpenReport = e.Args.Any(a => a.Equals("--report", System.StringComparison.OrdinalIgnoreCase));
 
+        try { AppPaths.Ensure(); } catch { }
+
         var window = new MainWindow();
         MainWindow = window;
         window.Show();
