@@ -303,7 +303,10 @@ namespace VelmeTix
         {
             // The tone key selects a colour pair; the keys used in this window are "ok", "bad" and
             // "mid".
-            Note(IdBanner, IdBannerText, text, tone);
+            IdBanner.Background = Ui.B(Ui.Tone[tone].Item1);
+            IdBannerText.Foreground = Ui.B(Ui.Tone[tone].Item2);
+            IdBannerText.Text = text;
+            IdBanner.Visibility = Visibility.Visible;
         }
 
         private async Task IdentityOpen()
