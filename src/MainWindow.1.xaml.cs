@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
@@ -104,7 +103,6 @@ public partial class MainWindow : Window
         BtnHarden.Click += async (_, _) => await Harden();
         BtnScanBrowsers.Click += async (_, _) => await ScanBrowsers();
         BtnCheckLink.Click += (_, _) => CheckLink();
-        LinkBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; CheckLink(); } };
 
         // Schedule and history.
         BtnAddSchedule.Click += async (_, _) => await AddSchedule();
@@ -112,7 +110,6 @@ public partial class MainWindow : Window
 
         // Scam check, report, VPN, identity.
         BtnEvCheck.Click += async (_, _) => await ScamCheck();
-        EvInput.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; await ScamCheck(); } };
         BtnEvReport.Click += (_, _) => { _reportPrefill = _lastNumber; NavReport.IsChecked = true; };
         BtnGoReport.Click += (_, _) => { RepNumber.Text = ""; NavReport.IsChecked = true; };
         BtnRepSend.Click += async (_, _) => await ReportSend();
@@ -643,8 +640,6 @@ public partial class MainWindow : Window
             t.Margin = new Thickness(0, 2, 0, 2);
             LinkResultPanel.Children.Add(t);
         }
-        if (!smart && ScamText.LooksLikeMessage(text))
-            LinkResultPanel.Children.Add(Ui.T("Checking whole messages comes with Premium.", 12, "#C4B5FD"));
         LinkResult.Visibility = Visibility.Visible;
     }
 
