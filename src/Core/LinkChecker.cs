@@ -12,16 +12,16 @@ public class LinkResult
 
 public static class LinkChecker
 {
-    // brand -> the domains it legitimately uses. Any lookalike host that names a
-    // brand but isn't on this list is almost certainly a phishing page.
+    // brand -> the domains it legitimately uses, also under a country code (amazon.co.uk). Any lookalike
+    // host that names a brand but isn't on this list is almost certainly a phishing page.
     private static readonly Dictionary<string, string[]> Brands = new()
     {
         ["paypal"] = new[] { "paypal.com" },
         ["apple"] = new[] { "apple.com", "icloud.com" },
         ["microsoft"] = new[] { "microsoft.com", "live.com", "office.com", "microsoftonline.com", "outlook.com" },
-        ["amazon"] = new[] { "amazon.com" },
+        ["amazon"] = new[] { "amazon.com", "amazonaws.com" },
         ["netflix"] = new[] { "netflix.com" },
-        ["google"] = new[] { "google.com", "gmail.com", "youtube.com" },
+        ["google"] = new[] { "google.com", "gmail.com", "youtube.com", "googleapis.com" },
         ["facebook"] = new[] { "facebook.com", "fb.com" },
         ["instagram"] = new[] { "instagram.com" },
         ["whatsapp"] = new[] { "whatsapp.com" },
@@ -93,11 +93,13 @@ public static class LinkChecker
         // Only a look-alike (extra letters on a real brand name) counts, not the real site.
         var sub = System.Text.RegularExpressions.Regex.Split(host, "[.-]")
             .Select(t => t.Replace("0", "o").Replace("1", "l").Replace("3", "e").Replace("5", "s").Replace("rn", "m")).ToList();
+        // The brand's site under a country code reads as its .com one, unless that code is a scam favourite.
+        string home = BadTlds.Contains(tld) ? host : Regex.Replace(host, @"(\.(co|com|net|org|gov))?\.[a-z]{2}$", ".com");
         foreach (var (brand, legit) in Brands)
         {
             bool looksLike = sub.Any(t => t == brand || (t.StartsWith(brand) && t.Length <= brand.Length + 8));
             if (!looksLike) continue;
-            bool isReal = legit.Any(o => host == o || host.EndsWith("." + o));
+            bool isReal = legit.Any(o => home == o || home.EndsWith("." + o));
             if (isReal) break;
             score += 4; r.Reasons.Add("Pretends to be " + System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(brand) + ", but it is not their real website.");
             break;

@@ -62,7 +62,12 @@ public static class Premium
 
     public static async Task Set(string name, bool on)
     {
-        if (!on) { await Schtasks($"/Delete /TN \"{Full(name)}\" /F"); return; }
+        if (!on)
+        {
+            var (code, msg, err) = await Schtasks($"/Delete /TN \"{Full(name)}\" /F");
+            if (code != 0) throw new Exception(string.IsNullOrEmpty(err) ? msg.Trim() : err);
+            return;
+        }
 
         var xml = TaskXml(name);
         Directory.CreateDirectory(AppPaths.TempDir);

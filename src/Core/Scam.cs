@@ -245,6 +245,9 @@ public static class Blocklist
         // rather than erase them.
         if (malware.Count == 0 && File.Exists(AppPaths.MalwareHosts))
             foreach (var line in File.ReadLines(AppPaths.MalwareHosts)) { malware.Add(line); all.Add(line); }
+        // Likewise, if the phishing list failed, keep the domains already on the blocklist.
+        if (phish.body == null && File.Exists(AppPaths.Blocklist))
+            foreach (var line in File.ReadLines(AppPaths.Blocklist)) all.Add(line);
 
         Directory.CreateDirectory(AppPaths.DataDir);
         await File.WriteAllLinesAsync(AppPaths.MalwareHosts, malware);
@@ -353,7 +356,7 @@ public static class HostsBlock
             lines.Add(EndMark);
         }
 
-        File.WriteAllLines(AppPaths.Hosts, lines, System.Text.Encoding.ASCII);
+        File.WriteAllLines(AppPaths.Hosts, lines);
         try
         {
             var psi = new System.Diagnostics.ProcessStartInfo("ipconfig", "/flushdns")

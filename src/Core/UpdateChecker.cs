@@ -92,6 +92,7 @@ public static class Updater
             var actual = Convert.ToHexString(await SHA256.HashDataAsync(dst)).ToLowerInvariant();
             if (actual != info.Sha256)
             {
+                dst.Dispose();   // Windows won't delete a file that is still open
                 try { File.Delete(file); } catch { }
                 throw new Exception("The download didn't match its fingerprint, so it was deleted and not installed.");
             }

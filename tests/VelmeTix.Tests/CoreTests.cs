@@ -19,6 +19,9 @@ public class CoreTests
         var fake = LinkChecker.Check("paypa1-account-verify.com/login");
         Assert.Equal("off", fake.Level);
         Assert.Contains(fake.Reasons, r => r.StartsWith("Pretends to be Paypal"));
+        // A brand's own site under a country code, and its cloud-hosting domain, are real too.
+        Assert.Equal("on", LinkChecker.Check("https://www.amazon.co.uk/").Level);
+        Assert.Equal("on", LinkChecker.Check("https://s3.amazonaws.com/").Level);
 
         var ip = LinkChecker.Check("http://203.0.113.7/account/verify");
         Assert.NotEqual("on", ip.Level);

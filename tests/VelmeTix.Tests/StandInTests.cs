@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using VelmeTix.Core;
 
@@ -218,6 +219,21 @@ public class StandInTests
         Assert.Subset(all.ToHashSet(), malware.ToHashSet());
         Assert.True(meta.Updated > DateTime.Now.AddMinutes(-1));
         Assert.Equal("", Blocklist.LastNote);
+
+        // With the phishing feeds unreachable, the phishing domains already listed stay.
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new FeedsDown(proxy, "phishing");
+        try { await Blocklist.Download(); } finally { HttpClient.DefaultProxy = proxy; }
+        Assert.Subset(File.ReadAllLines(AppPaths.Blocklist).ToHashSet(), all.ToHashSet());
+        Assert.StartsWith(" The phishing list was unreachable", Blocklist.LastNote);
+    }
+
+    /// <summary>Sends the feeds whose path holds a word to a port nothing listens on, the rest through the stand-in proxy.</summary>
+    sealed class FeedsDown(IWebProxy through, string word) : IWebProxy
+    {
+        public ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri uri) => uri.AbsolutePath.Contains(word) ? new Uri("http://127.0.0.1:1") : through.GetProxy(uri);
+        public bool IsBypassed(Uri uri) => false;
     }
 
     [Fact]
