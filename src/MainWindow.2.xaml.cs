@@ -330,9 +330,10 @@ public partial class MainWindow : Window
     {
         // The panel is rebuilt from scratch on every refresh.
         TipsPanel.Children.Clear();
+        // No tips and a score under 100 means Defender's status couldn't be read: nothing to claim.
         if (tips.Count == 0)
         {
-            TipsPanel.Children.Add(Ui.T("Perfect score. Every shield is up.", 13, "#4ADE80", true));
+            if (score == 100) TipsPanel.Children.Add(Ui.T("Perfect score. Every shield is up.", 13, "#4ADE80", true));
             return;
         }
         TipsPanel.Children.Add(new TextBlock

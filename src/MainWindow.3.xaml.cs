@@ -64,9 +64,10 @@ namespace VelmeTix
             string text = EvInput.Text.Trim();
             // Blank or whitespace-only input does nothing except put focus back in the box.
             if (text.Length == 0) { EvInput.Focus(); return; }
-            // The button stays disabled while the check is awaited, so a second click can't start
-            // an overlapping check.
+            // The button and the samples stay disabled while the check is awaited, so a second click
+            // can't start an overlapping check.
             BtnEvCheck.IsEnabled = false;
+            EvTries.IsEnabled = false;
             BtnEvCheck.Content = "Checking...";
             // The old stamp is hidden until the new one's fade-in starts below.
             EvStamp.Opacity = 0;
@@ -75,6 +76,7 @@ namespace VelmeTix
             ScamVerdict v = await ScamDesk.Check(text);
 
             BtnEvCheck.IsEnabled = true;
+            EvTries.IsEnabled = true;
             BtnEvCheck.Content = "Check it";
             EvTitle.Text = v.Title;
             EvReasons.Children.Clear();
