@@ -18,7 +18,7 @@ public static class Scheduler
     {
         string psJson = await Ps.Run(
             /* jobs can live in either task folder; each one comes back with its folder so it can be deleted from the right one */
-            "$t = @(Get-ScheduledTask -TaskPath " + Ps.Q("\\VelmeTix\\") + " -ErrorAction SilentlyContinue) + " +
+            "$t = @(Get-ScheduledTask -TaskPath " + Ps.Q(AppPaths.TaskPath) + " -ErrorAction SilentlyContinue) + " +
             "@(Get-ScheduledTask -TaskPath " + Ps.Q(AppPaths.OldTaskPath) + " -ErrorAction SilentlyContinue)\r\n" +
             "$out = @(foreach ($x in $t) { $n = (Get-ScheduledTaskInfo -InputObject $x).NextRunTime; " +
             "[pscustomobject]@{ Path = $x.TaskPath; Name = $x.TaskName; Description = $x.Description; " +
@@ -41,8 +41,8 @@ public static class Scheduler
                 next = d;
             list.Add(new PlannedScan
             {
-                Path = S(e, "Path"), Name = S(e, "Name"),
-                Description = S(e, "Description") ?? "Scheduled scan", Next = next,
+                Path = Str(e, "Path"), Name = Str(e, "Name"),
+                Description = Str(e, "Description") ?? "Scheduled scan", Next = next,
             });
         }
         return list;
@@ -70,7 +70,7 @@ public static class Scheduler
             "-DontStopIfGoingOnBatteries -ExecutionTimeLimit (New-TimeSpan -Hours 6)\r\n" +
             "$principal = New-ScheduledTaskPrincipal -UserId 'SYSTEM' -LogonType ServiceAccount -RunLevel Highest\r\n" +
             "Register-ScheduledTask -TaskName ('Scan ' + (Get-Date -Format 'yyyyMMdd-HHmmss')) " +
-            "-TaskPath " + Ps.Q("\\VelmeTix\\") + " -Action $action -Trigger $trigger -Settings $settings " +
+            "-TaskPath " + Ps.Q(AppPaths.TaskPath) + " -Action $action -Trigger $trigger -Settings $settings " +
             "-Principal $principal -Description " + Ps.Q(description) + " -Force | Out-Null");
     }
 
@@ -79,9 +79,9 @@ public static class Scheduler
 
     /// <summary>Removes every ELLENIA job: both task folders.</summary>
     public static Task DeleteAll() => Ps.Run(
-        "foreach ($p in @(" + Ps.Q("\\VelmeTix\\") + ", " + Ps.Q(AppPaths.OldTaskPath) + ")) { " +
+        "foreach ($p in @(" + Ps.Q(AppPaths.TaskPath) + ", " + Ps.Q(AppPaths.OldTaskPath) + ")) { " +
         "Get-ScheduledTask -TaskPath $p -ErrorAction SilentlyContinue | Unregister-ScheduledTask -Confirm:$false }");
 
-    private static string? S(JsonElement e, string name) =>
+    private static string? Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }
