@@ -275,14 +275,14 @@ foreach ($l in $targets) {
     {
         var now = DateTime.Now;
         var since = now.AddDays(-7);
-        var ns = Snapshot.Load();
-        var threatsWeek = ns.Named.Where(d => d.Time >= since).OrderByDescending(d => d.Time).ToList();
-        var scansWeek = ns.History.Where(h => h.Start >= since).ToList();
+        var snapshot = Snapshot.Load();
+        var threatsWeek = snapshot.Named.Where(d => d.Time >= since).OrderByDescending(d => d.Time).ToList();
+        var scansWeek = snapshot.History.Where(h => h.Start >= since).ToList();
         var usbWeek = UsbScans().Where(u => u.Time >= since && u.Found >= 0).ToList();
         var meta = Blocklist.ReadMeta();
         var lic = License.Load();
-        var activeNow = ns.Threats.Count(t => t.IsActive);
-        var status = ns.Status;
+        var activeNow = snapshot.Threats.Count(t => t.IsActive);
+        var status = snapshot.Status;
         var clean = activeNow == 0 && status is { RealTime: true };
 
         static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
@@ -313,7 +313,7 @@ foreach ($l in $targets) {
         sb.Append("<h2>Protection</h2><table>")
           .Append(Row("Real-time protection", status is { RealTime: true } ? "On" : "<span style=\"color:#F87171\">Off</span>"))
           .Append(Row("Active threats right now", activeNow == 0 ? "None" : $"<span style=\"color:#F87171\">{activeNow}</span>"))
-          .Append(Row("Virus definitions", status?.SigUpdated is { } so ? so.ToString("MMM d, h:mm tt") : "-"))
+          .Append(Row("Virus definitions", status?.SigUpdated is { } sigUpdated ? sigUpdated.ToString("MMM d, h:mm tt") : "-"))
           .Append(Row("Dangerous websites known", meta.Domains.ToString("N0") + (meta.Updated is { } upd ? $" <span class=\"m\">(updated {upd:MMM d, h:mm tt})</span>" : "")))
           .Append(Row("Malware sites blocked on this PC", HostsBlock.IsOn() ? meta.Malware.ToString("N0") : "Off"))
           .Append(Row("Plan", E(License.IsPremium(lic) ? lic.PlanName : "Free")))

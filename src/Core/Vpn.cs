@@ -194,10 +194,10 @@ public static class VpnClient
 
         string conf =
             "[Interface]\r\n" +
-            $"PrivateKey = {priv}\r\nAddress = {Gv("address", o)}\r\nDNS = {Gv("dns", o)}\r\n\r\n" +
+            $"PrivateKey = {priv}\r\nAddress = {Value("address", o)}\r\nDNS = {Value("dns", o)}\r\n\r\n" +
             "[Peer]\r\n" +
-            $"PublicKey = {Gv("server_pubkey", o)}\r\nEndpoint = {Gv("endpoint", o)}\r\n" +
-            $"AllowedIPs = {Gv("allowed_ips", o)}\r\nPersistentKeepalive = {Gv("keepalive", o)}\r\n";
+            $"PublicKey = {Value("server_pubkey", o)}\r\nEndpoint = {Value("endpoint", o)}\r\n" +
+            $"AllowedIPs = {Value("allowed_ips", o)}\r\nPersistentKeepalive = {Value("keepalive", o)}\r\n";
 
         await File.WriteAllTextAsync(ConfPath, conf);
         File.WriteAllText(StatePath, JsonSerializer.Serialize(new SavedState(serverId, serverName)));
@@ -237,5 +237,5 @@ public static class VpnClient
         catch { } // the tunnel's gone either way
     }
 
-    private static string Gv(string k, JsonElement o) => o.GetProperty(k).ToString();
+    private static string Value(string k, JsonElement o) => o.GetProperty(k).ToString();
 }
