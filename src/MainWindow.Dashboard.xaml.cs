@@ -295,30 +295,29 @@ public partial class MainWindow : Window
         if (s is null) return (0, tips);
         // The local helper adds a tip only when its condition is true.
         void gap(bool missing, string text, int pts, Action fix) { if (missing) tips.Add((text, pts, fix)); }
-        Action on = ToggleOn, on2 = On2On;
         // Each active threat costs 15, so three cost 45, and seven or more push the score to 0
         // through the clamp.
         gap(active > 0, "Remove threats", 15 * active, RemoveThreats);
         gap(!string.IsNullOrEmpty(s.Mode) && s.Mode != "Normal", "Make Defender your main antivirus", 25, MakeMainAv);
-        gap(!s.RealTime, "Turn on real-time protection", 30, on);
-        gap(!s.Behavior, "Turn on behavior monitor", 12, on);
+        gap(!s.RealTime, "Turn on real-time protection", 30, OpenThreatSettings);
+        gap(!s.Behavior, "Turn on behavior monitor", 12, OpenThreatSettings);
         // The two definition gaps never both apply: an age over 7 costs 15, over 2 up to 7 costs
         // 6, and 2 or less costs nothing.
         gap(s.SigAge > 7, "Update definitions", 15, UpdateDefs);
         gap(s.SigAge is > 2 and <= 7, "Update definitions", 6, UpdateDefs);
-        gap(!s.Ioav, "Turn on download scanning", 8, on);
-        gap(!s.Tamper, "Turn on tamper protection", 8, on);
+        gap(!s.Ioav, "Turn on download scanning", 8, OpenThreatSettings);
+        gap(!s.Tamper, "Turn on tamper protection", 8, OpenThreatSettings);
         // No recorded scan counts the same as a scan older than seven days.
         gap(s.LastScan is null || (DateTime.Now - s.LastScan.Value).TotalDays > 7, "Run a quick scan", 8, QuickScan);
-        gap(!s.Antispyware, "Turn on anti-spyware", 7, on);
-        gap(!s.Nis, "Turn on network inspection", 5, on);
+        gap(!s.Antispyware, "Turn on anti-spyware", 7, OpenThreatSettings);
+        gap(!s.Nis, "Turn on network inspection", 5, OpenThreatSettings);
         // Preference gaps count only when preferences were read, and each value other than exactly
         // 1 counts as missing.
         if (pref is not null)
         {
-            gap(pref.NetProt != 1, "Network protection", 4, on2);
-            gap(pref.Cfa != 1, "Folder lockdown", 4, on2);
-            gap(pref.Pua != 1, "Junk-app blocking", 3, on2);
+            gap(pref.NetProt != 1, "Network protection", 4, TurnOnPrefs);
+            gap(pref.Cfa != 1, "Folder lockdown", 4, TurnOnPrefs);
+            gap(pref.Pua != 1, "Junk-app blocking", 3, TurnOnPrefs);
         }
         // Sorting by points puts the largest gains first for FillTips; the sort is stable, so
         // equal points keep the order above.

@@ -177,9 +177,9 @@ public partial class MainWindow : Window
     // ============== Quick fixes (the score's tips) ==============
 
     /// <summary>Defender's own switches live in Windows Security.</summary>
-    private void ToggleOn() => OpenExternal("windowsdefender://threatsettings");
+    private void OpenThreatSettings() => OpenExternal("windowsdefender://threatsettings");
 
-    private async void On2On()
+    private async void TurnOnPrefs()
     {
         try
         {
