@@ -319,13 +319,11 @@ public partial class MainWindow : Window
                 Style = (Style)FindResource("Btn"), Margin = new Thickness(0), Padding = new Thickness(10, 6, 10, 6),
                 ToolTip = "Delete this schedule",
             };
-            // This scan is held in its own local for the delete handler to use.
-            var plan = s;
             del.Click += async (_, _) =>
             {
                 // A failed delete still reloads the list and the next-scan display, so the cards
                 // show what is really scheduled.
-                try { await Scheduler.Delete(plan.Path, plan.Name); }
+                try { await Scheduler.Delete(s.Path, s.Name); }
                 catch (Exception ex) { ScheduleMsg.Foreground = Ui.B("#F87171"); ScheduleMsg.Text = "Couldn't delete: " + ex.Message; }
                 await LoadPlanned();
                 await UpdateNextScan();

@@ -49,10 +49,9 @@ namespace VelmeTix
                         Foreground = Ui.B("#2E2A25"), Background = Ui.B("#F5F1E8"),
                         BorderBrush = Ui.B("#0B0B0B"),
                     };
-                    string t = target;
                     // A sample fills the input box and runs the same check as typing the text by
                     // hand.
-                    b.Click += async (_, _) => { EvInput.Text = t; await ScamCheck(); };
+                    b.Click += async (_, _) => { EvInput.Text = target; await ScamCheck(); };
                     EvTries.Children.Add(b);
                 }
             }
@@ -256,16 +255,15 @@ namespace VelmeTix
                     BorderThickness = new Thickness(chosen ? 2 : 1),
                     Cursor = s.Online ? Cursors.Hand : Cursors.Arrow,
                 };
-                var server = s;
                 // Each row handler captures its own server so a click picks the row that was
                 // clicked.
                 box.MouseLeftButtonUp += async (_, _) =>
                 {
                     // Offline rows and clicks made during a connect or disconnect are ignored.
-                    if (!server.Online || _vpnBusy) return;
+                    if (!s.Online || _vpnBusy) return;
                     if (VpnClient.IsConnected())
                     { VpnMsg.Text = "Turn the VPN off first, then pick another location."; return; }
-                    _vpnPick = server.Id; _vpnPickName = server.Name;
+                    _vpnPick = s.Id; _vpnPickName = s.Name;
                     // Reopening the page redraws the highlight, and it also fetches the location
                     // list again.
                     await VpnOpen();

@@ -476,8 +476,7 @@ public partial class MainWindow : Window
                 Content = "Restore", Style = (Style)FindResource("Btn"), Padding = new Thickness(10, 5, 10, 5),
                 ToolTip = "A false alarm? Put it back and allow it from now on",
             };
-            var det = d;
-            restore.Click += async (_, _) => await RestoreDetection(det);
+            restore.Click += async (_, _) => await RestoreDetection(d);
             DetectPanel.Children.Add(Ui.ListCard(Ui.Row(text, restore)));
         }
     }
