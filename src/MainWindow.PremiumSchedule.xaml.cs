@@ -66,9 +66,9 @@ public partial class MainWindow : Window
 
         (CheckBox Switch, string Task, TextBlock Note, string Text)[] rows =
         [
-            (SwFeed,   "Live threat feed",   FeedNote,   "Lists refresh every hour."),
-            (SwUsb,    "USB auto-scan",      UsbNote,    "Plug in a USB drive and it's scanned automatically."),
-            (SwReport, "Weekly report",      ReportNote, "Your report opens every Sunday at 10 AM."),
+            (SwFeed,   Premium.FeedTask,   FeedNote,   "Lists refresh every hour."),
+            (SwUsb,    Premium.UsbTask,    UsbNote,    "Plug in a USB drive and it's scanned automatically."),
+            (SwReport, Premium.ReportTask, ReportNote, "Your report opens every Sunday at 10 AM."),
         ];
         foreach (var (sw, task, note, text) in rows)
         {
@@ -83,12 +83,12 @@ public partial class MainWindow : Window
         var meta = Blocklist.ReadMeta();
         // Runs after the loop so that it replaces the generic note for the feed with the last
         // refresh time, and only when a time was recorded.
-        if (premium && on.Contains("Live threat feed") && meta.Updated is { } updated)
+        if (premium && on.Contains(Premium.FeedTask) && meta.Updated is { } updated)
             FeedNote.Text = $"On. Last refresh {updated:MMM d, h:mm tt}.";
 
         // USB auto-scan: what happened to the last plugged-in drive.
         var usbScans = Premium.UsbScans();
-        if (premium && on.Contains("USB auto-scan") && usbScans.Count > 0)
+        if (premium && on.Contains(Premium.UsbTask) && usbScans.Count > 0)
         {
             // Only the last entry in the list is reported.
             var last = usbScans[^1];
@@ -155,8 +155,8 @@ public partial class MainWindow : Window
                 KeyBox.Text = "";
                 foreach (var task in new[]
                 {
-                    "Live threat feed",
-                    "USB auto-scan", "Weekly report",
+                    Premium.FeedTask,
+                    Premium.UsbTask, Premium.ReportTask,
                 })
                 {
                     // Each feature is set on its own and failures are ignored, so one feature that
@@ -371,13 +371,13 @@ public partial class MainWindow : Window
         string time = when.ToString("h:mm tt", Ui.Inv);
         // For example, weekly with a Tuesday at 2:30 PM gives "every Tuesday at 2:30 PM"; once
         // gives a text such as "once on Mar 4 at 2:30 PM".
-        string when2 = repeat switch
+        string timing = repeat switch
         {
             "once" => "once on " + when.ToString("MMM d", Ui.Inv) + " at " + time,
             "weekly" => $"every {when.DayOfWeek} at {time}",
             _ => "every day at " + time,
         };
-        var desc = kind + ", " + when2;
+        var desc = kind + ", " + timing;
 
         BtnAddSchedule.IsEnabled = false;
         try
