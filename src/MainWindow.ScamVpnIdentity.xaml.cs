@@ -24,7 +24,7 @@ namespace VelmeTix
 {
     public partial class MainWindow
     {
-        // ---------------- Page 1: scam detector ----------------
+        // ---------------- Scam detector ----------------
         private void ScamOpen()
         {
             // The case number is 2041 plus the whole days elapsed since a fixed start, modulo 900,
@@ -134,7 +134,7 @@ namespace VelmeTix
             }
         }
 
-        // ---------------- Page 2: report a scammer ----------------
+        // ---------------- Report a scammer ----------------
         private void ReportOpen()
         {
             // The chips are built only while the panel is still empty, and the first kind starts
@@ -177,7 +177,7 @@ namespace VelmeTix
             if (err == null) RepNote.Text = "";
         }
 
-        // ---------------- Page 3: VPN ----------------
+        // ---------------- VPN ----------------
 
         // The add-ons show themselves once their page answers -- each vanishes
         // on its own when it's never been set up or isn't reachable.
@@ -298,7 +298,7 @@ namespace VelmeTix
             VpnShow(now, err ?? (now ? "Your connection is protected." : "VPN is off."));
         }
 
-        // ---------------- Page 4: identity watch ----------------
+        // ---------------- Identity watch ----------------
         private void IdNote(string text, string tone)
         {
             // The tone key selects a colour pair; the keys used in this window are "ok", "bad" and
@@ -467,7 +467,7 @@ namespace VelmeTix
             { PwResult.Text = "Good: this password isn't in any known leak. Use it on one site only."; PwResult.Foreground = Ui.B("#4ADE80"); }
         }
 
-        // ---------------- Vitals vs Stages ----------------
+        // ---------------- Chart vs stages ----------------
         private void ShowStages(bool on)
         {
             // The stages panel and the chart panel are always shown one at a time, never together.
